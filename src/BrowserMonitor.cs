@@ -76,6 +76,12 @@ namespace Observer
 		protected DWebBrowserEvents2_Event m_WebBrowserEvents = null;
 
 		/// <summary>
+		/// Connection point of the browser's events, and the cookie that Advise returned.
+		/// </summary>
+		private UCOMIConnectionPoint m_cp = null;
+		private int m_iCookie = 0;
+
+		/// <summary>
 		/// Receiver that delivers the commands and settings of the teacher application.
 		/// </summary>
 		protected Receiver.CReceiver receiver;
@@ -119,6 +125,16 @@ namespace Observer
 		/// </summary>
 		protected bool followRequest = false;
 		#endregion
+		/// <summary>
+		/// Default constructor
+		/// </summary>
+		public BrowserMonitor()
+		{
+			BHOInit();
+			receiver = new Receiver.CReceiver();
+			m_infoForm = new InfoForm();
+		}
+
 		/// <summary>
 		/// Default destructor
 		/// </summary>
@@ -465,6 +481,12 @@ namespace Observer
 				// that we have the proper signatures for the various
 				// events.
 				m_WebBrowserEvents = (DWebBrowserEvents2_Event)m_webBrowser;
+				m_WebBrowserEvents.BeforeNavigate2 += BeforeNavigate2_EventHandler;
+				m_WebBrowserEvents.NavigateComplete2 += NavigateComplete2_EventHandler;
+				m_WebBrowserEvents.DocumentComplete += DocumentComplete_EventHandler;
+				m_WebBrowserEvents.NavigateError += NavigateError_EventHandler;
+				m_WebBrowserEvents.NewWindow3 += NewWindow3_EventHandler;
+				m_WebBrowserEvents.OnQuit += OnQuit;
 				// Registers this window as a browser so that named-frame targeting and the shell
 				// windows list can find it.
 				m_webBrowser.RegisterAsBrowser = true;
