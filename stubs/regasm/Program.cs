@@ -17,7 +17,15 @@ static class Program
 			{
 				if (method.IsDefined(attribute, false))
 				{
-					method.Invoke(null, new object[] { type });
+					try
+					{
+						method.Invoke(null, new object[] { type });
+					}
+					catch (TargetInvocationException exc)
+					{
+						Console.Error.WriteLine("regasm: " + exc.InnerException.Message);
+						Environment.Exit(1);
+					}
 					Console.WriteLine((unregister ? "Unregistered " : "Registered ") + type.FullName);
 				}
 			}
