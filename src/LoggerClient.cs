@@ -12,7 +12,7 @@ namespace Logger
 	{
 		public static readonly LoggerClient Log = new LoggerClient();
 
-		public static readonly string FileName = Path.Combine(Path.GetTempPath(), "Observer.log");
+		private static readonly string FileName = Path.Combine(Path.GetTempPath(), "Observer.log");
 
 		/// <summary>
 		/// Appends one line with the time, the source and the message.
