@@ -97,7 +97,8 @@ namespace SHDocVw
 		}
 
 		/// <summary>
-		/// Always false: a navigation runs to its end inside the call that starts it.
+		/// Always false: a navigation runs to its end inside the call that starts it, or, asked for
+		/// from another thread, later on the browser's own thread.
 		/// </summary>
 		public bool IWebBrowser_get_Busy()
 		{
