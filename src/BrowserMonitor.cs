@@ -246,10 +246,12 @@ namespace Observer
 		{
 			Trace(System.String.Format("Receiver_BrowsingModeChanged({0})", a_bStrict));
 
-			// Waits with no upper bound until the browser is no longer busy. A page that never
-			// finishes loading keeps this handler blocked.
-			while (m_webBrowser.IWebBrowser_get_Busy())
+			// Waits until the browser is no longer busy, or for one second at most: a page that
+			// never finishes loading is stopped below.
+			int count = 100;
+			while (m_webBrowser.IWebBrowser_get_Busy() && count > 0)
 			{
+				count--;
 				Thread.Sleep(10);
 			}
 
