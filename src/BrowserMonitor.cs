@@ -1360,10 +1360,6 @@ namespace Observer
 
 			String keyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\" +
 				t.GUID.ToString("B");
-			Guid CLSID = t.GUID;
-			string fuu = CLSID.ToString("B");
-			Guid CLSID2 = t.GUID;
-			string RGN = CLSID2.ToString();
 			key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(keyPath);
 			// NoExplorer = 1 makes only Internet Explorer load the helper, not Windows Explorer.
 			key.SetValue("NoExplorer", 1, Microsoft.Win32.RegistryValueKind.DWord);
@@ -1377,10 +1373,6 @@ namespace Observer
 
 			String keyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\" +
 				t.GUID.ToString("B");
-			Guid CLSID = t.GUID;
-			string fuu = CLSID.ToString("B");
-			Guid CLSID2 = t.GUID;
-			string RGN = CLSID2.ToString();
 			// DeleteSubKey throws if the key does not exist, so unregistering twice fails.
 			Microsoft.Win32.Registry.LocalMachine.DeleteSubKey(keyPath);
 		}
