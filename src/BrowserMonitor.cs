@@ -998,7 +998,7 @@ namespace Observer
 			IWebBrowser2 client = (IWebBrowser2)pDisp;
 			string framelisturl = "";
 			string framename = "";
-			object framedispurl = null;
+			object framedisp = null;
 
 			NFrameList.CFrameList frameList = receiver.GetFrameList();
 			ArrayList arrayList = frameList.GetArrayList();
@@ -1008,14 +1008,11 @@ namespace Observer
 
 			// Each entry in the frame list holds the URL and disp that the teacher expects for one
 			// frame.
-			foreach (CFrame anArrayList in arrayList)
+			foreach (CFrame frame in arrayList)
 			{
-				framelisturl = "";
-				framename = "";
-				framedispurl = null;
-				framelisturl = anArrayList.GetFrameUrl();
-				framename = anArrayList.GetFrameName();
-				framedispurl = anArrayList.GetFramepDisp();
+				framelisturl = frame.GetFrameUrl();
+				framename = frame.GetFrameName();
+				framedisp = frame.GetFramepDisp();
 				try
 				{
 					Trace("DocumentComplete_EventHandler(), Frame details:");
@@ -1028,9 +1025,9 @@ namespace Observer
 				}
 
 				// Does frame need changes???
-				if (pDisp.Equals(framedispurl) &&
+				if (pDisp.Equals(framedisp) &&
 					!framelisturl.Equals(URL.ToString()) &&
-					(framename.Equals("_MyMainFrame_") && m_webBrowser.IWebBrowser_get_Application() != framedispurl ||
+					(framename.Equals("_MyMainFrame_") && m_webBrowser.IWebBrowser_get_Application() != framedisp ||
 						!framename.Equals("_MyMainFrame_")))
 				{
 					Trace("DocumentComplete() Completed URL: " + URL);
