@@ -262,7 +262,7 @@ namespace Observer
 				object noParam = System.Reflection.Missing.Value;
 				// Navigate2 takes its URL by ref, so the URL is passed as a separate object rather
 				// than as the property itself.
-				object NavigateURL = m_webBrowser.LocationURL.Clone();
+				object NavigateURL = m_webBrowser.LocationURL;
 				Trace("Receiver_BrowsingModeChanged() Stopping browser");
 				m_webBrowser.Stop();
 				Trace("Receiver_BrowsingModeChanged() Navigating to " + NavigateURL);
@@ -271,7 +271,7 @@ namespace Observer
 			else
 			{
 				object noParam = System.Reflection.Missing.Value;
-				object NavigateURL = "about:blank".Clone();
+				object NavigateURL = "about:blank";
 				Trace("Receiver_BrowsingModeChanged() Stopping browser");
 				m_webBrowser.Stop();
 				Trace("Receiver_BrowsingModeChanged() Navigating to " + NavigateURL);
@@ -353,7 +353,7 @@ namespace Observer
 				{
 					aFramePostData = aFramePostData.Remove(aFramePostData.Length - 1, 1);
 				}
-				object PostData = (Encoding.ASCII.GetBytes(aFramePostData.ToString()));
+				object PostData = Encoding.ASCII.GetBytes(aFramePostData);
 
 				// "_MyMainFrame_" stands for the top-level window, so no target frame name is
 				// passed. Any other name is sent to Navigate2 as the target frame.
@@ -1272,7 +1272,6 @@ namespace Observer
 							{
 								Trace("DocumentComplete_EventHandler() about:blank with no mode set -> Sam, GoHome()");
 
-								object noParam = System.Reflection.Missing.Value;
 								m_webBrowser.Stop();
 								m_webBrowser.GoHome();
 							}
